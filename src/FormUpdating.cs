@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Threading;
 using System.Diagnostics;
 using ReaderUpdater.GnetPlus;
-using GnetStatic;
+using static ReaderUpdater.GnetStatic;
 
 namespace ReaderUpdater
 {

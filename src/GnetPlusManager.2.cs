@@ -474,7 +474,7 @@ namespace ReaderUpdater
                     Log.Write(this, "Trying to autodetecting on " + PortNames[AutoDetectingPortNameId]
                         + ":" + PortSpeeds[AutoDetectingPortSpeeId]
                         + " Try: " + (1 + AutoDetectingCount) + "/" + GnetPlusManager.AutoDetectingTriesToDo);
-                
+                    ComPortEvent(GnetPlusComPortEventType.TryingPort, PortNames[AutoDetectingPortNameId], PortSpeeds[AutoDetectingPortSpeeId]);
                     if (Open(PortNames[AutoDetectingPortNameId], PortSpeeds[AutoDetectingPortSpeeId]))
                     {
                         break;  // Success
@@ -780,6 +780,12 @@ namespace ReaderUpdater
 
                 LargeReadStep = LargeReadStepEnum.Off;
             }
+            else if (LargeReadStep == LargeReadStepEnum.ClearKeys)
+            {
+                ReaderEvent(GnetPlusReaderEventType.KeysDeleted);
+
+                LargeReadStep = LargeReadStepEnum.Off;
+            }
             else if (LargeReadStep == LargeReadStepEnum.Off)
             {
                 Log.Write(this, "Got unexpected packet in off mode: " + p.ToString(true));
@@ -1045,6 +1051,8 @@ namespace ReaderUpdater
 
         public void ClearReaderKeys()
         {
+            this.RestartReadTimeoutTimer();
+
             this.LargeReadStep = LargeReadStepEnum.ClearKeys;
             this.SmallReadStep = SmallReadStepEnum.Off;
 

@@ -14,6 +14,7 @@ namespace ReaderUpdater
         ReaderDisconnected = 3,
         PortClosed = 4,
         NoReaderFound = 5,
+        TryingPort = 6,
     }
 
     /// <summary>
