@@ -284,8 +284,9 @@ namespace ReaderUpdater
             if (e.Button == MouseButtons.Right && (Control.ModifierKeys & Keys.Control) != 0)
             {
                 this.FormBorderStyle = FormBorderStyle.Sizable;
-                this.Height = 500;
+                // Shown before the window grows, so that its anchors stretch it with the window.
                 this.textBoxLog.Visible = true;
+                this.Height = 500;
             }
         }
     }
