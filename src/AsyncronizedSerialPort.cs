@@ -151,12 +151,11 @@ namespace ReaderUpdater
                     return;
                 }
 
-                byte[] data = new byte[count];
-                Array.Copy(buffer, data, count);
-
                 EventHandler handler = this.OnDataRead;
                 if (handler != null && count > 0)
                 {
+                    byte[] data = new byte[count];
+                    Array.Copy(buffer, data, count);
                     handler(this, new AsyncronizedSerialPortDataRead(data));
                 }
             }

@@ -25,10 +25,7 @@ namespace ReaderUpdater.Tests
             {
                 StandIns.Stop(reader);
             }
-            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-            {
-                run.DeleteValue("SafeToolSir", false);
-            }
+            StandIns.RemoveRunValue("SafeToolSir");
             otherApplication.Close("Sir", "Sir", "Sir", 2000);
         }
 

@@ -9,14 +9,6 @@ namespace ReaderUpdater.Tests
     {
         private readonly OtherApplication otherApplication = new OtherApplication();
 
-        private static void RemoveRunValue(string name)
-        {
-            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
-            {
-                run.DeleteValue(name, false);
-            }
-        }
-
         [Fact]
         public void ClosesRunningSir()
         {
@@ -45,7 +37,7 @@ namespace ReaderUpdater.Tests
             }
             finally
             {
-                RemoveRunValue("ReaderUpdaterTest");
+                StandIns.RemoveRunValue("ReaderUpdaterTest");
                 otherApplication.Close("Sir", "Sir", "Sir", 2000);
             }
         }
@@ -63,7 +55,7 @@ namespace ReaderUpdater.Tests
             }
             finally
             {
-                RemoveRunValue("SafeToolSir");
+                StandIns.RemoveRunValue("SafeToolSir");
             }
             Assert.False(otherApplication.IsUsingOldVersionOfSir());
         }

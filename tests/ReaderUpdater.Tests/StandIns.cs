@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +27,14 @@ namespace ReaderUpdater.Tests
                     dir = Path.GetDirectoryName(dir.TrimEnd('/'));
                 }
                 return Path.Combine(dir, "stubs");
+            }
+        }
+
+        public static void RemoveRunValue(string name)
+        {
+            using (RegistryKey run = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            {
+                run.DeleteValue(name, false);
             }
         }
 
