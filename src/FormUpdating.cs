@@ -41,7 +41,9 @@ namespace ReaderUpdater
             GnetManager.OnGnetPlusComEvent += GnetManager_OnGnetPlusComEvent;
 
             // The close, search and upgrade steps block, so they run on a worker thread. This lets
-            // the form show while they work, and every UI change then goes through Invoke.
+            // the form show while they work, and every UI change then goes through Invoke, which
+            // needs the window handle from the start.
+            CreateHandle();
             Thread updateThread = new Thread(DoStartLogic);
             updateThread.Start();
         }

@@ -51,6 +51,7 @@ namespace ReaderUpdater
         protected volatile LargeReadStepEnum LargeReadStep = LargeReadStepEnum.Off;
         protected volatile SmallReadStepEnum SmallReadStep = SmallReadStepEnum.Off;
         protected System.Timers.Timer TimeOutTimer = new System.Timers.Timer();
+        protected readonly object StepLock = new object();
         protected int ClearSectorId;
 
         protected readonly bool AutoDetectCards;
@@ -366,11 +367,12 @@ namespace ReaderUpdater
 
             if (
                 this.PortNames == null ||
-                this.PortNames.Length < 0
+                this.PortNames.Length == 0
                 )
             {
                 this.Close();
                 this.ComPortEvent(GnetPlusComPortEventType.NoReaderFound, null, 0);
+                return;
             }
 
             // Close raises its own event here because it is not silent.
@@ -670,7 +672,11 @@ namespace ReaderUpdater
 
                 if (p.Command == 0x06)
                 {
-                    HandleAckPacket(p);
+                    // Taken with the timeout's step change, so that only one of them ends a step.
+                    lock (StepLock)
+                    {
+                        HandleAckPacket(p);
+                    }
                 }
                 else if (p.Command == 0x15)
                 {
@@ -930,10 +936,14 @@ namespace ReaderUpdater
 
             this.StopReadTimeoutTimer();
 
-            LargeReadStepEnum oldreadstep = LargeReadStep;
+            LargeReadStepEnum oldreadstep;
+            lock (StepLock)
+            {
+                oldreadstep = LargeReadStep;
 
-            // Not too manu resends
-            this.LargeReadStep = LargeReadStepEnum.Off;
+                // Not too manu resends
+                this.LargeReadStep = LargeReadStepEnum.Off;
+            }
             if (!isreadingcard)
             {
 

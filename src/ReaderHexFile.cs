@@ -29,7 +29,7 @@ namespace ReaderUpdater
                 // With carriage returns gone, lines split on '\n' alone and header values end at
                 // '\n'.
                 hexContent = hexContent.Replace("\r", "");
-                hexContent.Trim();
+                hexContent = hexContent.Trim();
 
                 // first lets find out, wich reader this hex is intended
                 this.Pgm = this.GetRestOfLine(hexContent, "PGM = ");
@@ -49,8 +49,7 @@ namespace ReaderUpdater
 
                 if (this.Lines != null)
                 {
-                    // A resource ending in '\n' leaves an empty last entry, and it is counted
-                    // here.
+                    // The trimmed resource leaves no empty last entry to be counted here.
                     this.MaxLines = this.Lines.Length;
 
                     Log.Write("ReaderHexFile.Reset: Read resource file. Line count: " + this.Lines.Length);

@@ -1,14 +1,16 @@
 #!/usr/bin/env python3
 """Stand-in for the card reader on a serial port.
 
-Usage: reader.py PORT_LINK [VERSION]
+Usage: reader.py PORT_LINK [VERSION | --noise]
 
 Opens a pseudo-terminal, links its slave at PORT_LINK (for example /dev/ttyUSB9) and answers
 there as a GNetPlus reader reporting VERSION: get-version (0x01) with an ack carrying the version,
 polling (0x00) and store-key (0x2B) with a plain ack, other commands with a nack. The
 exit-firmware command (0x1F), or STX 'X' CR at any time, enters the bootloader, where STX 'X' CR
 is answered 0x06, every later CR-ended line 0x13 0x06 0x11, and STX 'R' CR leaves it.
-Without VERSION it answers nothing, as a port with no reader. The link is removed at the end.
+Without VERSION it answers nothing, as a port with no reader. With --noise it answers whatever it
+receives with 2048 bytes of line noise, as a reader set to another speed does. The link is
+removed at the end.
 """
 import os
 import signal
@@ -97,6 +99,9 @@ def main():
         while True:
             data = os.read(master, 1024)
             if version is None:
+                continue
+            if version == "--noise":
+                os.write(master, b"\xff" * 2048)
                 continue
             answer = b"".join(reader.receive(byte) for byte in data)
             if answer:

@@ -245,8 +245,7 @@ namespace ReaderUpdater.GnetPlus
 
         /// <summary>
         /// Accumulates reads until the expected bytes appear anywhere in what has arrived. The read
-        /// timeout ends the loop with false. So does a full 1024-byte buffer, because Read with a
-        /// count of 0 throws.
+        /// timeout ends the loop with false. So does a full 1024-byte buffer without them.
         /// </summary>
         private bool SendAndReceive(SerialPort serial,
             byte[] dataToSend, byte[] dataToReceive,
@@ -270,9 +269,9 @@ namespace ReaderUpdater.GnetPlus
                     index += serial.Read(result, index, result.Length - index);
                     string strReult = ASCIIEncoding.ASCII.GetString(result, 0, index);
                 }
-                while (!ArrayContains(index, result, dataToReceive));
+                while (!ArrayContains(index, result, dataToReceive) && index < result.Length);
 
-                return true;
+                return ArrayContains(index, result, dataToReceive);
             }
             catch (System.Exception ex)
             {

@@ -112,10 +112,16 @@ namespace ReaderUpdater.Tests
             Assert.Equal(GnetPlusComPortEventType.NoReaderFound, last.Type);
         }
 
-        [Fact]
-        public void UpgraderFailsOnSilentReader()
+        /// <summary>
+        /// A silent port ends each read with the timeout; noise, as from a reader at another
+        /// speed, fills the read buffer without the acknowledgement.
+        /// </summary>
+        [Theory]
+        [InlineData(null)]
+        [InlineData("--noise")]
+        public void UpgraderFailsOnSilentOrNoisyReader(string version)
         {
-            reader = StandIns.StartReader(Port, null);
+            reader = StandIns.StartReader(Port, version);
             var upgraderEvents = new BlockingCollection<EventGnetPlusUpgrader>();
             var upgrader = new GnetPlusUpgrader(Port, 19200, false, new ReaderHexFile().Lines);
             upgrader.OnGnetPlusUpgraderEvent += (sender, e) => upgraderEvents.Add((EventGnetPlusUpgrader)e);

@@ -44,7 +44,8 @@ namespace ReaderUpdater.Tests
         }
 
         /// <summary>
-        /// A card reader reporting version on port; with a null version, a port with no reader.
+        /// A card reader reporting version on port; with a null version, a port with no reader;
+        /// with "--noise", line noise.
         /// </summary>
         public static Process StartReader(string port, string version)
         {
