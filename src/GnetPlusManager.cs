@@ -84,7 +84,7 @@ namespace ReaderUpdater
         /// use this to decide whether to report ReaderFound or move on to the next port.
         /// </summary>
         protected int AutoDetectingPortNameId = -1;
-        protected int AutoDetectingPortSpeeId = -1;
+        protected int AutoDetectingPortSpeedId = -1;
         protected const int AutoDetectingTriesToDo = 3;
         protected string[] PortNames;
         protected int[] PortSpeeds;
@@ -289,11 +289,11 @@ namespace ReaderUpdater
             int tc = Array.IndexOf(portnames, defaultport);
             if (tc < 0)
             {
-                string[] nails = new string[portnames.Length + 1];
-                Array.Copy(portnames, 0, nails, 1, portnames.Length);
-                nails[0] = defaultport;
+                string[] newportnames = new string[portnames.Length + 1];
+                Array.Copy(portnames, 0, newportnames, 1, portnames.Length);
+                newportnames[0] = defaultport;
                 
-                portnames = nails;      // Write new string on old port names
+                portnames = newportnames;      // Write new string on old port names
             }
             else if (tc > 0)
             {
@@ -306,11 +306,11 @@ namespace ReaderUpdater
             tc = Array.IndexOf(portspeeds, defaultspeed);
             if (tc < 0)
             {
-                int[] nails = new int[portspeeds.Length + 1];
-                Array.Copy(portspeeds, 0, nails, 1, portspeeds.Length);
-                nails[0] = defaultspeed;
+                int[] newportspeeds = new int[portspeeds.Length + 1];
+                Array.Copy(portspeeds, 0, newportspeeds, 1, portspeeds.Length);
+                newportspeeds[0] = defaultspeed;
 
-                portspeeds = nails;      // Write new string on old port names
+                portspeeds = newportspeeds;      // Write new string on old port names
             } 
             else if (tc > 0)
             {
@@ -387,7 +387,7 @@ namespace ReaderUpdater
             // The port index starts at -1 because AutoDetectNext increments it before use. The
             // speed index must be 0 or greater, since a negative value means the search was
             // cancelled.
-            this.AutoDetectingPortSpeeId = 0;
+            this.AutoDetectingPortSpeedId = 0;
             this.AutoDetectingCount = 0;
 
             // Legg til en forsøksport først
@@ -438,7 +438,7 @@ namespace ReaderUpdater
                     ); 
 
                 // Avbryt søk i case den ikke virker
-                if (AutoDetectingPortSpeeId < 0)
+                if (AutoDetectingPortSpeedId < 0)
                 {
                     Log.Write(this, "Autodetecting cancelled");
 
@@ -453,31 +453,31 @@ namespace ReaderUpdater
                 if (AutoDetectingPortNameId >= PortNames.Length)
                 {
                     AutoDetectingPortNameId = 0;
-                    AutoDetectingPortSpeeId++;
-                    if (AutoDetectingPortSpeeId >= PortSpeeds.Length)
+                    AutoDetectingPortSpeedId++;
+                    if (AutoDetectingPortSpeedId >= PortSpeeds.Length)
                     {
                         AutoDetectingCount++;
                         if (AutoDetectingCount >= GnetPlusManager.AutoDetectingTriesToDo)
                         {
                             Log.Write(this, "Autodetecting cancelling due to many retries");
 
-                            AutoDetectingPortNameId = AutoDetectingPortSpeeId = -1;
+                            AutoDetectingPortNameId = AutoDetectingPortSpeedId = -1;
                             this.Close();
                             this.ComPortEvent(GnetPlusComPortEventType.NoReaderFound, null, 0);
                             return;
                         }
                         AutoDetectingPortNameId = 0;
-                        AutoDetectingPortSpeeId = 0;
+                        AutoDetectingPortSpeedId = 0;
                     }
                 }
 
                 try
                 {
                     Log.Write(this, "Trying to autodetecting on " + PortNames[AutoDetectingPortNameId]
-                        + ":" + PortSpeeds[AutoDetectingPortSpeeId]
+                        + ":" + PortSpeeds[AutoDetectingPortSpeedId]
                         + " Try: " + (1 + AutoDetectingCount) + "/" + GnetPlusManager.AutoDetectingTriesToDo);
-                    ComPortEvent(GnetPlusComPortEventType.TryingPort, PortNames[AutoDetectingPortNameId], PortSpeeds[AutoDetectingPortSpeeId]);
-                    if (Open(PortNames[AutoDetectingPortNameId], PortSpeeds[AutoDetectingPortSpeeId]))
+                    ComPortEvent(GnetPlusComPortEventType.TryingPort, PortNames[AutoDetectingPortNameId], PortSpeeds[AutoDetectingPortSpeedId]);
+                    if (Open(PortNames[AutoDetectingPortNameId], PortSpeeds[AutoDetectingPortSpeedId]))
                     {
                         break;  // Success
                     }
@@ -517,7 +517,7 @@ namespace ReaderUpdater
 
         public void StopSearch()
         {
-            this.AutoDetectingPortNameId = this.AutoDetectingPortSpeeId = -1;
+            this.AutoDetectingPortNameId = this.AutoDetectingPortSpeedId = -1;
             LargeReadStep = LargeReadStepEnum.Off;
             SmallReadStep = SmallReadStepEnum.Off;
         }
@@ -769,14 +769,14 @@ namespace ReaderUpdater
 
                 // If a success, handle this
                 if (AutoDetectingPortNameId >= 0 &&
-                    AutoDetectingPortSpeeId >= 0
+                    AutoDetectingPortSpeedId >= 0
                     )
                 {
                     this.LastSuccessfulPortName = this.Reader.PortName;
                     this.LastSuccessfulBaudRate = this.Reader.BaudRate;
 
                     ComPortEvent(GnetPlusComPortEventType.ReaderFound, Reader.PortName, Reader.BaudRate);
-                    AutoDetectingPortNameId = AutoDetectingPortSpeeId = -1;
+                    AutoDetectingPortNameId = AutoDetectingPortSpeedId = -1;
                 }
             }
             else if (LargeReadStep == LargeReadStepEnum.SettingCardDetection)
@@ -971,7 +971,7 @@ namespace ReaderUpdater
 
                     // If we are in autodetecting mode, try next
                     if (AutoDetectingPortNameId >= 0 &&
-                        AutoDetectingPortSpeeId >= 0)
+                        AutoDetectingPortSpeedId >= 0)
                     {
                         // Moves on to the next port and speed from the timer thread.
                         AutoDetectNext();
