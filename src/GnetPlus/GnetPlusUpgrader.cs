@@ -25,10 +25,10 @@ namespace ReaderUpdater.GnetPlus
 
         public event EventHandler OnGnetPlusUpgraderEvent;
 
-        public GnetPlusUpgrader(string comport, int buadrate, bool emergencyMode, string[] lines)
+        public GnetPlusUpgrader(string comport, int baudrate, bool emergencyMode, string[] lines)
         {
             this.ComPort = comport;
-            this.BaudRate = buadrate;
+            this.BaudRate = baudrate;
 
             this.EmergencyMode = emergencyMode;
             this.Lines = lines;
@@ -37,11 +37,11 @@ namespace ReaderUpdater.GnetPlus
 
         public void Start()
         {
-            System.Threading.Thread newwThe = new System.Threading.Thread(
+            System.Threading.Thread upgradeThread = new System.Threading.Thread(
                new System.Threading.ThreadStart(this.DoLogic)
                );
 
-            newwThe.Start();
+            upgradeThread.Start();
         }
 
         private void RaiseEvent(string errorMessage)
@@ -195,8 +195,6 @@ namespace ReaderUpdater.GnetPlus
         {
             try
             {
-                Random random = new Random();
-
 
                 // In emergency mode the command that exits the running firmware is skipped, and
                 // only the carriage returns and the bootloader request are sent.
@@ -214,9 +212,9 @@ namespace ReaderUpdater.GnetPlus
 
                 for (int i = 0; i < 3; i++)
                 {
-                    byte[] sendRandom = new byte[] { 0x0d };
+                    byte[] sendCarriageReturn = new byte[] { 0x0d };
 
-                    serialPort.Write(sendRandom, 0, sendRandom.Length);
+                    serialPort.Write(sendCarriageReturn, 0, sendCarriageReturn.Length);
 
 
                     System.Threading.Thread.Sleep(1000);
@@ -267,7 +265,6 @@ namespace ReaderUpdater.GnetPlus
                 do
                 {
                     index += serial.Read(result, index, result.Length - index);
-                    string strReult = ASCIIEncoding.ASCII.GetString(result, 0, index);
                 }
                 while (!ArrayContains(index, result, dataToReceive) && index < result.Length);
 
