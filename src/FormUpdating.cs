@@ -25,7 +25,7 @@ namespace ReaderUpdater
         private readonly bool ForceUpdate;
 
         private string FinalSuccessMessage = "Reader was updated successfully.";
-        private string OldFirmareVersion = "PGM0487 V1.3";
+        private string OldFirmwareVersion = "PGM0487 V1.3";
         OtherApplication otherApplication = new OtherApplication();
 
         public FormUpdating(string port, int baudrate, bool forceUpdate, bool forceOldSirVersion)
@@ -76,7 +76,7 @@ namespace ReaderUpdater
             {
                 // An update runs only when the reported version contains the old firmware marker,
                 // unless forced.
-                if (!GnetManager.ReaderVersion.Contains(OldFirmareVersion) && !ForceUpdate)
+                if (!GnetManager.ReaderVersion.Contains(OldFirmwareVersion) && !ForceUpdate)
                 {
                     GnetManager.Stop(true);
                     CheckSirVersionOnEnd = true;

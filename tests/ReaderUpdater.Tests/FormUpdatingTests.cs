@@ -7,7 +7,7 @@ using Xunit;
 namespace ReaderUpdater.Tests
 {
     /// <summary>
-    /// The update jobs through FormUpdating, as FormMain starts it, against the stand-ins.
+    /// The updates through FormUpdating, as FormMain starts it, against the stand-ins.
     /// </summary>
     public class FormUpdatingTests : IDisposable
     {
